@@ -298,11 +298,11 @@ namespace LANSALIX
 			if (Path.GetExtension(filenameIn).ToLower().CompareTo(".pdf") == 0)
 			{
 				const int MAX_TIF_PAGES = 1024;
-				// The name table is written as 32-bit slots: slot 0 holds the pointer to the input
-				// name and slot 1 holds a zero that ends the list, so exactly one file is glued.
+				// The name table is written as pointer-size slots: slot 0 holds the pointer to the
+				// input name and slot 1 holds a zero that ends the list, so exactly one file is glued.
 				var pIn = (char**)Marshal.AllocHGlobal(MAX_TIF_PAGES).ToPointer();
-				*(uint*)pIn = (uint)Marshal.AllocHGlobal((filenameIn.Length + 1) * sizeof(char)).ToPointer();
-				*(((int*)pIn) + 1) = 0;
+				pIn[0] = (char*)Marshal.AllocHGlobal((filenameIn.Length + 1) * sizeof(char)).ToPointer();
+				pIn[1] = null;
 				string title = "";
 				string tmptiffile=Path.GetDirectoryName(filenameOut)+Path.GetFileName(filenameIn) + ".tmp.in.tif";
 				Marshal.Copy(filenameIn.ToCharArray(), 0, (IntPtr)pIn[0], filenameIn.Length);

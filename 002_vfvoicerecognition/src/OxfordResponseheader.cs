@@ -8,6 +8,13 @@ namespace vfvoicerecognition
     /// must match the keys exactly.
     /// </summary>
     [DataContract]
+    public class OxfordResponse
+    {
+        [DataMember] public OxfordResponseheader header { get; set; }
+        [DataMember] public OxfordResponseResult[] results { get; set; }
+    }
+
+    [DataContract]
     public class OxfordResponseheader
     {
         [DataMember] public string status { get; set; }

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using Microsoft.Win32;
 using Microsoft.Speech.AudioFormat;
 using Microsoft.Speech.Recognition;
-using Microsoft.Speech.Synthesis;
 using System.Web;
 
 namespace vfvoicerecognition

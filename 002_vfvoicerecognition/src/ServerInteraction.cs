@@ -64,8 +64,9 @@ namespace vfvoicerecognition
                 pipeClient.Write(buffer, 0, buffer.Length);
                 pipeClient.Flush();
                 // Blocks until the host has read the bytes, so a reply is not lost when the pipe
-                // closes.
-                pipeClient.WaitForPipeDrain();
+                // closes. Where pipes are Unix sockets there is no drain to wait for: the socket
+                // still delivers what was written before it closes.
+                try { pipeClient.WaitForPipeDrain(); } catch (PlatformNotSupportedException) { }
                 return true;
             }
             return false;
