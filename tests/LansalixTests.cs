@@ -71,7 +71,7 @@ namespace LANSALIX
 			Assert.Contains("Resolution: 204, 196", pages[1]);
 			Assert.Contains("INVOICE NUMBER 4711", pages[1]);
 			Assert.Contains("SECOND PAGE", pages[2]);
-			Assert.False(File.Exists(dir + "fax.pdf.tmp.in.tif"));
+			Assert.False(File.Exists(Path.Combine(dir, "fax.pdf.tmp.in.tif")));
 		}
 
 		[Fact]
@@ -80,8 +80,7 @@ namespace LANSALIX
 			string output = Path.Combine(dir, "out.tif");
 			// Mono's GDI+ has no Image.SaveAdd, so RotateFile2 stops after the first frame.
 			Assert.Throws<NotImplementedException>(() => new gettext().FileOcr(output, Data("skew.tif"), "en", false));
-			Assert.True(File.Exists(dir + ".tmp.rotated.skew.tif"));
-			File.Delete(dir + ".tmp.rotated.skew.tif");
+			Assert.True(File.Exists(Path.Combine(dir, ".tmp.rotated.skew.tif")));
 		}
 
 		[Fact]
@@ -98,14 +97,24 @@ namespace LANSALIX
 			string key = Directory.CreateDirectory(Path.Combine(dir, "registry/LocalMachine/software/talnera/talnerafax")).FullName;
 			Directory.CreateDirectory(Path.Combine(dir, "Logs"));
 			File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"DataPath\" type=\"string\">" + dir + "</value><value name=\"Path\" type=\"string\">" + dir + "</value></values>");
-			var run = Tool.Run("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LANSALIX.exe") + "\" fax.pdf", s =>
+			string log = Path.Combine(dir, "Logs/LOG_OCR10.TXT");
+			Action runLogged = () =>
 			{
-				s.WorkingDirectory = Path.GetDirectoryName(Data("fax.pdf"));
-				s.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(dir, "registry");
-				s.EnvironmentVariables["MONO_IOMAP"] = "all";
-			});
-			Assert.Equal(-1111 & 0xFF, run.code);
-			Assert.Contains("System.ArgumentException", File.ReadAllText(Path.Combine(dir, "Logs/LOG_OCR10.TXT")));
+				var run = Tool.Run("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LANSALIX.exe") + "\" fax.pdf", s =>
+				{
+					s.WorkingDirectory = Path.GetDirectoryName(Data("fax.pdf"));
+					s.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(dir, "registry");
+					s.EnvironmentVariables["MONO_IOMAP"] = "all";
+				});
+				Assert.Equal(-1111 & 0xFF, run.code);
+				Assert.Contains("System.ArgumentException", File.ReadAllText(log));
+			};
+			runLogged();
+			// A log over 256 KiB replaces the .old file left by an earlier move.
+			File.WriteAllText(log, new string('x', 300000));
+			File.WriteAllText(log + ".old", "");
+			runLogged();
+			Assert.Equal(300000, new FileInfo(log + ".old").Length);
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
@@ -73,7 +74,43 @@ namespace vfvoicerecognition
         }
 
         [Fact]
-        public void ResamplerGivesTwiceTheSamplesFrom8000To16000Hz()
+        public void NoHostLeavesTheHelperNotReady()
+        {
+            using (ServerInteraction si = new ServerInteraction())
+                Assert.False(si.Ready);
+        }
+
+        class ParsedScheme : RecognitionScheme
+        {
+            public double Confidence { get { return ConfidenceMin; } }
+        }
+
+        [Fact]
+        public void ConfidenceIsReadWithADecimalPointUnderACommaCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            var host = new Thread(() => SpeechHost.Program.Serve("EngineName=en-US;Version=11;Confidence=0.5;Rate=8000", new byte[0], m => { }));
+            host.Start();
+            try
+            {
+                using (ParsedScheme scheme = new ParsedScheme())
+                {
+                    Assert.False(scheme.RecognitionTemplate());
+                    Assert.Equal(0.5, scheme.Confidence);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                host.Join();
+            }
+        }
+
+        [Theory]
+        [InlineData(8000)]
+        [InlineData(6)]
+        public void ResamplerGivesTwiceTheSamplesFrom8000To16000Hz(int readSize)
         {
             using (var server = new NamedPipeServerStream("ResamplerTest"))
             using (var client = new NamedPipeClientStream(".", "ResamplerTest"))
@@ -84,7 +121,11 @@ namespace vfvoicerecognition
                 server.Dispose();
                 var stream = new StreamFromPipe(client);
                 stream.SetRates(8000, 16000);
-                Assert.Equal(4000, stream.Read(new byte[8000], 0, 8000));
+                // A read that ends between the two outputs of one input sample goes on with it.
+                int total = 0, n;
+                while ((n = stream.Read(new byte[readSize], 0, readSize)) > 0)
+                    total += n;
+                Assert.Equal(4000, total);
             }
         }
     }

@@ -304,7 +304,7 @@ namespace LANSALIX
 				pIn[0] = (char*)Marshal.AllocHGlobal((filenameIn.Length + 1) * sizeof(char)).ToPointer();
 				pIn[1] = null;
 				string title = "";
-				string tmptiffile=Path.GetDirectoryName(filenameOut)+Path.GetFileName(filenameIn) + ".tmp.in.tif";
+				string tmptiffile=Path.Combine(Path.GetDirectoryName(filenameOut), Path.GetFileName(filenameIn) + ".tmp.in.tif");
 				Marshal.Copy(filenameIn.ToCharArray(), 0, (IntPtr)pIn[0], filenameIn.Length);
 				// Marshal.Copy adds no terminator, and the native side reads a null-terminated
 				// wide string; the buffer was sized Length + 1 chars to hold it.
@@ -426,6 +426,7 @@ namespace LANSALIX
 			do { st= statustest(t3.Status);  } while (st == 0);
 			if (st < 0)
 			{
+				memStream.Dispose();
 				return (-10003);
 			}
 			var decoder = t3.GetResults();
@@ -460,7 +461,7 @@ namespace LANSALIX
 				if (anygrstened)
 				{
 					var fname = Path.GetFileName(filenameIn);
-					var filenameINOUT = Path.GetDirectoryName(filenameOut) + ".tmp.rotated." + fname;
+					var filenameINOUT = Path.Combine(Path.GetDirectoryName(filenameOut), ".tmp.rotated." + fname);
 					// A positive result is the number of pages written. The earlier temporary
 					// input is removed, and the rotated file takes its place and is itself marked
 					// for deletion.
@@ -590,8 +591,8 @@ namespace LANSALIX
 			rotatedImage.SetResolution(bmp.VerticalResolution, bmp.HorizontalResolution);
 			using (Graphics gfxd = Graphics.FromImage(rotatedImage))
 			{
-				gfxd.FillRectangle(new SolidBrush(System.Drawing.Color.White), 0, 0, bmp.Width, bmp.Height);
-				     gfxd.TranslateTransform(bmp.Width/2, bmp.Height/2);
+				gfxd.FillRectangle(new SolidBrush(System.Drawing.Color.White), 0, 0, rotatedImage.Width, rotatedImage.Height);
+				     gfxd.TranslateTransform(rotatedImage.Width/2, rotatedImage.Height/2);
 				gfxd.RotateTransform((float)angle);
 				     gfxd.TranslateTransform(-bmp.Width/2, -bmp.Height/2);
 				gfxd.DrawImage(bmp, new Point(0, 0));
@@ -743,10 +744,11 @@ namespace LANSALIX
 				GetTalneraPaths(ref pTalneraBinPath, ref pTalneraDataPath);
 				var LogFilePath = pTalneraDataPath + "Logs\\" + "LOG_OCR10.TXT";
 				var fLI = new System.IO.FileInfo(LogFilePath);
-				// A log larger than 256 KiB (262144 bytes) is moved to ".old" before new lines are
-				// appended.
+				// A log larger than 256 KiB (262144 bytes) is moved to ".old", replacing an earlier
+				// one, before new lines are appended.
 				if (fLI.Exists && fLI.Length > (1024 * 256))
 				{
+					File.Delete(LogFilePath + ".old");
 					fLI.MoveTo(LogFilePath + ".old");
 				}
 				using (System.IO.StreamWriter sW = new System.IO.StreamWriter(LogFilePath, true, System.Text.Encoding.UTF8))

@@ -78,7 +78,7 @@ namespace vfvoicerecognition
                         {
                             try
                             {
-                                ConfidenceMin = Convert.ToDouble(val);
+                                ConfidenceMin = Convert.ToDouble(val, System.Globalization.CultureInfo.InvariantCulture);
                                 // The threshold is capped at 0.95 but has no lower bound, so zero
                                 // or a negative value passes through.
                                 if (ConfidenceMin > 0.95)

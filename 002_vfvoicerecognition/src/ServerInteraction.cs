@@ -28,7 +28,7 @@ namespace vfvoicerecognition
                 try
                 {
                     // Waits at most 5000 ms for the host; a timeout raises an IOException or
-                    // TimeoutException, and only the first is caught here.
+                    // TimeoutException, and both leave Ready false.
                     pipeClient.Connect(5000);
                     pipeStream = new StreamFromPipe(pipeClient);
                     SendDataFlush("Ready\0");
@@ -37,6 +37,10 @@ namespace vfvoicerecognition
                     Ready = true;
                 }
                 catch (IOException)
+                {
+                    pipeClient.Close();
+                }
+                catch (TimeoutException)
                 {
                     pipeClient.Close();
                 }

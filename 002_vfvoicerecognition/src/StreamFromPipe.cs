@@ -94,10 +94,12 @@ namespace vfvoicerecognition
                         NotRead = false;
                     else if (!ReadShort(ref Sample))
                         break;
+                    else
+                        DDWVol -= TIn;
 
-                    // DDWVol is the time left to the next output sample; each input sample moves
-                    // it back by one input period.
-                    if ((DDWVol -= TIn) < 0)
+                    // DDWVol is the time left to the next output sample; each input sample moved
+                    // it back by one input period when it was read.
+                    if (DDWVol < 0)
                          {
                         do
                         {
@@ -105,8 +107,8 @@ namespace vfvoicerecognition
                             // second byte may go past it.
                             if(totalbytes >= count)
                                 {
-                                // Buffer full: the current sample is kept and handled again on the
-                                // next call, so no input is lost.
+                                // Buffer full: the current sample is kept and its remaining outputs
+                                // are written on the next call, so no input is lost.
                                 NotRead = true;
                                 break;
                             }
