@@ -440,7 +440,7 @@ namespace LANSALIX
 			}
 			PageCount = (int)decoder.FrameCount;
 			double[] Angles = new double[PageCount + 1];
-			bool anygrstened = false;
+			bool anySkewed = false;
 			for (int i = 0; i < PageCount; i++)
 			{
 				// The first failing page stops the loop. Its status is returned and no output file
@@ -450,7 +450,7 @@ namespace LANSALIX
 					break;
 				// The rotated copy is built only when at least one page has a nonzero angle.
 				if (Angles[i] != 0.0)
-					anygrstened = true;
+					anySkewed = true;
 			}
 			// Released before the input is read again by path and possibly deleted.
 			memStream.Dispose();
@@ -458,7 +458,7 @@ namespace LANSALIX
 			memStream = null;
 			if (st >= 0)
 			{
-				if (anygrstened)
+				if (anySkewed)
 				{
 					var fname = Path.GetFileName(filenameIn);
 					var filenameINOUT = Path.Combine(Path.GetDirectoryName(filenameOut), ".tmp.rotated." + fname);
