@@ -297,7 +297,6 @@ namespace LANSALIX
 			int retst = 0;
 			if (Path.GetExtension(filenameIn).ToLower().CompareTo(".pdf") == 0)
 			{
-				const int MAX_TIF_PAGES = 1024;
 				// The name table is written as pointer-size slots: slot 0 holds the pointer to the
 				// input name and slot 1 holds a zero that ends the list, so exactly one file is glued.
 				var pIn = (char**)Marshal.AllocHGlobal(MAX_TIF_PAGES).ToPointer();
@@ -310,9 +309,8 @@ namespace LANSALIX
 				// wide string; the buffer was sized Length + 1 chars to hold it.
 				pIn[0][filenameIn.Length] = '\0';
 				File.Delete(tmptiffile);
-				// Option 1 is GLUE_FINE. A negative status is returned to the caller as is, and
-				// OCR never starts.
-				retst = GlueFaxsExExW(tmptiffile, (IntPtr)pIn, title, null, null, null, 0, 1, (IntPtr)0);
+				// A negative status is returned to the caller as is, and OCR never starts.
+				retst = GlueFaxsExExW(tmptiffile, (IntPtr)pIn, title, null, null, null, 0, GLUE_FINE, (IntPtr)0);
 				if (retst < 0)
 					return (retst);
 				filenameIn = tmptiffile;
@@ -639,7 +637,7 @@ namespace LANSALIX
 			int i=0;
 
 			int RotCnt = 0;
-			Bitmap bmp = RotateBitmap(((Bitmap)(System.Drawing.Image)img1), Angles[RotCnt]);
+			Bitmap bmp = RotateBitmap((Bitmap)img1, Angles[RotCnt]);
 			bmp.SetResolution(img1.HorizontalResolution, img1.VerticalResolution);
 			// The first frame must be saved with MultiFrame before any SaveAdd call. Later frames
 			// are added as pages.
@@ -648,9 +646,9 @@ namespace LANSALIX
 			for (i = 1; i < img1.GetFrameCount(System.Drawing.Imaging.FrameDimension.Page); i++)
 			{
 				img1.SelectActiveFrame(System.Drawing.Imaging.FrameDimension.Page, i);
-				Bitmap bmpp = RotateBitmap(((Bitmap)(System.Drawing.Image)img1), Angles[RotCnt]);
+				Bitmap bmpp = RotateBitmap((Bitmap)img1, Angles[RotCnt]);
 				bmpp.SetResolution(img1.HorizontalResolution, img1.VerticalResolution);
-				bmp.SaveAdd((System.Drawing.Image)bmpp, encds2);
+				bmp.SaveAdd(bmpp, encds2);
 				bmpp.Dispose();
 				RotCnt++;
 			}
