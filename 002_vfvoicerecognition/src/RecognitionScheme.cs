@@ -26,7 +26,6 @@ namespace vfvoicerecognition
         /// </summary>
         public Recognition EngineFactory(int SapiVersion)
         {
-            Recognition engine = null;
             Version = SapiVersion;
             switch (SapiVersion)
             {
@@ -37,7 +36,7 @@ namespace vfvoicerecognition
                 case 1000:
                     return new RecognitionBing(EngineName);
             };
-            return engine;
+            return null;
         }
 
     
@@ -56,7 +55,7 @@ namespace vfvoicerecognition
                     {
                     // Parameters arrive as name=value pairs split by ';' and ended by a zero char.
                     Dictionary<string, string> dic = si.GetParameters('=', ';', '\0');
-                    List<string> counterarray = new List<string>();
+                    List<string> choices = new List<string>();
                     // Without EngineName nothing is set up and the method still returns true.
                     if(dic.TryGetValue("EngineName", out EngineName))
                     {
@@ -109,7 +108,7 @@ namespace vfvoicerecognition
                                 {
                                     if (stemp.Length > 0)
                                     {
-                                        counterarray.Add(stemp);
+                                        choices.Add(stemp);
                                         stemp = "";
                                     }
                                 }
@@ -119,12 +118,12 @@ namespace vfvoicerecognition
                                 }
                             }
                             if (stemp.Length > 0)
-                                counterarray.Add(stemp);
+                                choices.Add(stemp);
                         }
                         
                         // No phrases means no grammar, so the call fails before any engine is
                         // made.
-                        if (counterarray == null || counterarray.Count == 0)
+                        if (choices == null || choices.Count == 0)
                             return false;
 
                         if ((Engine = EngineFactory(Version)) != null)
@@ -148,7 +147,7 @@ namespace vfvoicerecognition
 
                             // Results during recognition go out through the callback; the returned
                             // list, if any, is sent once more at the end.
-                            List<Recognition.RecognitionResult> result = Engine.VoiceRecognition(si, counterarray, new SendResult((List<Recognition.RecognitionResult> words) =>
+                            List<Recognition.RecognitionResult> result = Engine.VoiceRecognition(si, choices, new SendResult((List<Recognition.RecognitionResult> words) =>
                             {
                                 si.SendDataDrain("Responsed:" + (words.Count > 0 ? words[0].text + ";\0" : ";\0"));
                             }));

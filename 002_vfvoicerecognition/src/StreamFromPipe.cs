@@ -134,7 +134,7 @@ namespace vfvoicerecognition
                 } while (totalbytes < count && pipeClient.IsConnected);
             }
 
-            bytereaded += (long)totalbytes;
+            bytereaded += totalbytes;
             return totalbytes;
         }
 
